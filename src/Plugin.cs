@@ -58,6 +58,6 @@ namespace BrasaVo.ProgressivePortals
         /// <summary>
         /// _harmony is still null when Awake returned early on the API check.
         /// </summary>
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(_harmony.Id);
     }
 }

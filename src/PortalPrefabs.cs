@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace BrasaVo.ProgressivePortals
 {
@@ -14,7 +13,7 @@ namespace BrasaVo.ProgressivePortals
     /// Builds one copy of the wooden portal per tier, once, and adds the copies to the scene, to
     /// the hammer and to the game's portal list.
     /// </summary>
-    public static class PortalPrefabs
+    public static partial class PortalPrefabs
     {
         public const string SourcePrefab = "portal_wood";
 
@@ -155,6 +154,7 @@ namespace BrasaVo.ProgressivePortals
                 }
                 else if (tier.Yggdrasil) WorldTree(prefab, find);
                 else if (tier.Level == 4) Bark(prefab, find, "YggdrasilWood", new Color(0.85f, 0.80f, 0.95f));
+                else if (tier.Level == 5) BarkBlend(prefab, find, new[] { ("Pinetree_01_Stub", "bark3"), ("GreydwarfEye", "bark") }, new Color(0.8f, 0.68f, 0.56f));
                 // The first matching branch wins. Level 3 gets no carving here unless it is the
                 // world tree.
                 if (tier.Level == 1)      Repaint.Carve(core_, mask, 0.0f, new Color(0.9f, 0.84f, 0.66f), "_MainTex");
@@ -180,8 +180,10 @@ namespace BrasaVo.ProgressivePortals
                     // ("BrasaVo_decoration_" plus the item's name), so this has to come after the
                     // biome decoration. Without that child, Sparkle and Seeds both do nothing.
                     var seeds = prefab.transform.Find("New/BrasaVo_decoration_AncientSeed");
+                    Glowing(seeds, tier);
                     Sparkle(seeds, biome);
                     Reshape.Vines(prefab, tier, Seeds(seeds));
+                    ElderHead(prefab, find("TrophyTheElder"));
                     GreydwarfHeads(prefab, find, tier);
                 }
                 else if (tier.Level == 1)
