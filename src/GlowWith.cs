@@ -18,7 +18,7 @@ namespace BrasaVo.ProgressivePortals
         {
             // The portal writes its glow into its model's own material, which is then the
             // frame's shared material.
-            if (m_frame == null || m_frame.sharedMaterial == null || _material == null) return;
+            if (m_frame == null || m_frame.sharedMaterial == null) return;
             _material.SetColor(Emission, m_frame.sharedMaterial.GetColor(Emission));
         }
     }

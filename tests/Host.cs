@@ -17,11 +17,15 @@ namespace BrasaVo.ProgressivePortals.Tests
     {
         private static bool _started;
 
-        public static void Start()
+        /// In the test runner's own process the settings land in a folder of their own; a child
+        /// process runs in the folder its test gave it.
+        public static void Start(Action beforeWake = null)
         {
             if (_started) return;
             _started = true;
+            if (!Child.IsChild) Directory.SetCurrentDirectory(Child.NewFolder());
             GameContent.Load();
+            beforeWake?.Invoke();
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             manager.AddComponent<CorePlugin>();
@@ -31,6 +35,28 @@ namespace BrasaVo.ProgressivePortals.Tests
         }
 
         public static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
+
+        public static Transform Ring(GameObject portal) => portal.transform.Find("New/small_portal");
+
+        /// A portal placed in the world under its own tag, so tests don't pair with each other's.
+        public static TeleportWorld Place(string prefab, string tag)
+        {
+            var placed = Player.m_localPlayer.PlacePiece(Prefab(prefab).GetComponent<Piece>(), Vector3.zero, Quaternion.identity);
+            var portal = placed.GetComponent<TeleportWorld>();
+            portal.SetText(tag);
+            return portal;
+        }
+
+        public static float Alpha(TeleportWorld portal) => Field<float>(portal, "m_colorAlpha");
+
+        /// The local player carrying just these items.
+        public static Player Carrying(params string[] items)
+        {
+            var player = Player.m_localPlayer;
+            player.GetInventory().GetAllItems().Clear();
+            foreach (var item in items) player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item));
+            return player;
+        }
 
         public static void Frames(float seconds)
         {
@@ -62,6 +88,8 @@ namespace BrasaVo.ProgressivePortals.Tests
     /// API, a second start, a missing item) run this assembly again with the scenario's name.
     public static class Child
     {
+        public static bool IsChild;
+
         public static string Run(string scenario, string folder, params string[] flags)
         {
             var start = new ProcessStartInfo("dotnet")
@@ -93,6 +121,7 @@ namespace BrasaVo.ProgressivePortals.Tests
             var scenario = typeof(Child).Assembly.GetTypes()
                 .Select(t => t.GetMethod(args[0], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .First(m => m != null);
+            IsChild = true;
             try { scenario.Invoke(null, null); return 0; }
             catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); return 1; }
         }
