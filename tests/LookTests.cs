@@ -162,16 +162,16 @@ namespace BrasaVo.ProgressivePortals.Tests
             float Brightest(TeleportWorld portal) => portal.GetComponentsInChildren<Light>(true).Max(l => l.intensity);
             float own = Brightest(lit);
             float litPeak = 0f, lonelyPeak = 0f;
+            bool wentBack = false;
             for (int frame = 0; frame < 300; frame++)
             {
                 PlayerLoop.Step(0.05f);
+                wentBack |= litPeak > own && Brightest(lit) == own;
                 litPeak = Mathf.Max(litPeak, Brightest(lit));
                 lonelyPeak = Mathf.Max(lonelyPeak, Brightest(lonely));
             }
-            Assert.True(litPeak > own, $"{litPeak} {own}");
+            Assert.True(litPeak > own && wentBack, $"{litPeak} {own}");
             Assert.Equal(own, lonelyPeak);
-            Host.Frames(1f);
-            Assert.Equal(own, Brightest(lit));
         }
 
         [Fact]
