@@ -101,6 +101,5 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
     }
 }

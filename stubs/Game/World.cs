@@ -201,14 +201,10 @@ public class ItemStand : MonoBehaviour
 public class BossStone : MonoBehaviour
 {
     public ItemStand m_itemStand;
-    public GameObject m_activeEffect;
     private bool m_active;
 
     public void SetActivated(bool active, bool triggerEffect)
     {
-        if (m_activeEffect != null) m_activeEffect.SetActive(active);
         m_active = active;
     }
-
-    public bool IsActivated() => m_active;
 }

@@ -6,7 +6,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
 
     public class Mesh : Object
     {
@@ -27,15 +26,11 @@ namespace UnityEngine
         // Like Unity, the arrays go in and come out as copies.
         public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
         public Vector3[] normals { get => Copy(_normals); set => _normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(_tangents); set => _tangents = Copy(value); }
         public Vector2[] uv { get => Copy(_uvs[0]); set => _uvs[0] = Copy(value); }
-        public Vector2[] uv2 { get => Copy(_uvs[1]); set => _uvs[1] = Copy(value); }
         public Color[] colors { get => Copy(_colors); set => _colors = Copy(value); }
         public int[] triangles { get => Copy(_triangles); set => _triangles = Copy(value); }
 
         public void SetVertices(IEnumerable<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetNormals(IEnumerable<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetColors(IEnumerable<Color> inColors) => _colors = inColors.ToArray();
         public void SetUVs(int channel, IEnumerable<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
         public void SetTriangles(IEnumerable<int> triangles, int submesh) => _triangles = triangles.ToArray();
 
@@ -45,7 +40,6 @@ namespace UnityEngine
             _uvs = new Vector2[8][]; _colors = new Color[0]; _triangles = new int[0];
         }
 
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         // Each vertex gets the normalised sum of its triangles' face normals (larger faces weigh more).
         public void RecalculateNormals()
@@ -127,7 +121,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
 
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
 
@@ -159,7 +152,6 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;

@@ -40,24 +40,6 @@ namespace UnityEngine
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])_alphas.Clone(); set => _alphas = value.OrderBy(k => k.time).ToArray(); }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-
-        public Color Evaluate(float time)
-        {
-            float w = Span(_colors.Select(k => k.time).ToArray(), time, out int i);
-            var c = i > 0 ? Color.Lerp(_colors[i - 1].color, _colors[i].color, w) : _colors[0].color;
-            w = Span(_alphas.Select(k => k.time).ToArray(), time, out i);
-            c.a = i > 0 ? Mathf.Lerp(_alphas[i - 1].alpha, _alphas[i].alpha, w) : _alphas[0].alpha;
-            return c;
-        }
-
-        // The first key at or after time, and how far time is towards it from the key before (Fixed: all the way).
-        float Span(float[] times, float time, out int key)
-        {
-            key = 0;
-            while (key < times.Length - 1 && times[key] < time) key++;
-            if (key == 0 || mode == GradientMode.Fixed || time >= times[key]) return 1f;
-            return (time - times[key - 1]) / (times[key] - times[key - 1]);
-        }
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -126,7 +108,6 @@ namespace UnityEngine
 
         // Until played or stopped, a system plays on awake when its object is active.
         public bool isPlaying => gameObject.activeInHierarchy && (_ranBy == GetInstanceID() ? _running : _playOnAwake);
-        public bool isStopped => !isPlaying;
 
         public void Play(bool withChildren = true) => Run(withChildren, true);
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => Run(withChildren, false);
@@ -196,7 +177,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem system) { s = system; }
             public bool enabled { get => s._custom; set => s._custom = value; }
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s._customModes[(int)stream];
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => s._customModes[(int)stream] = mode;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => s._customColors[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => s._customColors[(int)stream] = gradient;
         }

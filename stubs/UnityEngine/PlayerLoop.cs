@@ -36,7 +36,6 @@ namespace UnityEngine
     {
         static System.Random _random = new System.Random();
 
-        public static void InitState(int seed) => _random = new System.Random(seed);
         public static float value => (float)_random.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive > minInclusive ? _random.Next(minInclusive, maxExclusive) : minInclusive;

@@ -137,8 +137,5 @@ namespace UnityEngine
             : Enumerable.Range(0, _shader.GetPropertyCount()).Where(i => _shader.GetPropertyType(i) == ShaderPropertyType.Texture).Select(_shader.GetPropertyName).ToArray();
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = new HashSet<string>(value); }
     }
 }

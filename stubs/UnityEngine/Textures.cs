@@ -74,8 +74,6 @@ namespace UnityEngine
         // render target still work, reads and writes from scripts do not.
         void Readable() { if (!isReadable) throw new UnityException("Texture is not readable"); }
 
-        public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
-        public void SetPixel(int x, int y, Color color) { Readable(); _pixels[y * width + x] = color; }
         public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(u, v); }
         public Color[] GetPixels() { Readable(); return _pixels.Select(p => (Color)p).ToArray(); }
         public Color32[] GetPixels32() { Readable(); return (Color32[])_pixels.Clone(); }
