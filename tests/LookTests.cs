@@ -82,7 +82,7 @@ namespace BrasaVo.ProgressivePortals.Tests
         }
 
         [Fact]
-        public void IconsAndStandingEffectsTakeTheTiersColours()
+        public void IconsAndEffectsTakeTheTiersColours()
         {
             var wooden = Host.Prefab(PortalPrefabs.SourcePrefab);
             var tier = Tiers.ByPrefab("BrasaVo_portal_black");
@@ -96,6 +96,16 @@ namespace BrasaVo.ProgressivePortals.Tests
             Assert.Equal((tier.GlowDeep, tier.Glow), (start.colorMin, start.colorMax));
             Assert.Equal(tier.Glow, standing.GetComponentInChildren<Light>(true).color);
             Assert.NotEqual(tier.Glow, wooden.transform.Find("New/standing_effect").GetComponentInChildren<Light>(true).color);
+
+            var world = portal.GetComponent<TeleportWorld>();
+            Assert.Equal(tier.Glow, world.m_target_found.GetComponentInChildren<Light>(true).color);
+            var woodEffects = wooden.GetComponent<TeleportWorld>().m_connected.m_effectPrefabs;
+            var effects = world.m_connected.m_effectPrefabs;
+            Assert.Equal("vfx_portal_connected_BrasaVo_portal_black", effects[0].m_prefab.name);
+            Assert.Equal((tier.GlowDeep, tier.Glow), (effects[0].m_prefab.GetComponent<ParticleSystem>().main.startColor.colorMin,
+                                                     effects[0].m_prefab.GetComponent<ParticleSystem>().main.startColor.colorMax));
+            Assert.Equal("vfx_portal_connected", woodEffects[0].m_prefab.name);
+            Assert.Same(woodEffects[1].m_prefab, effects[1].m_prefab);
         }
 
         [Fact]
