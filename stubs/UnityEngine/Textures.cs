@@ -2,10 +2,8 @@
 // kept in memory (8 bits a channel) and copied and sampled on the CPU; nothing is drawn.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
+using StbImageSharp;
 
 namespace UnityEngine
 {
@@ -155,66 +153,19 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // Decodes an 8-bit, non-interlaced PNG (grey, grey with alpha, RGB, RGBA or palette) into the texture.
+        // Decodes the image (PNG, JPG and the other formats stb_image reads) into the texture as RGBA32.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
-            if (data == null || data.Length < 8 || Encoding.ASCII.GetString(data, 1, 3) != "PNG") return false;
-            int Int(int at) => data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
-            int w = 0, h = 0, type = 0;
-            byte[] palette = null, alpha = new byte[0];
-            var packed = new MemoryStream();
-            for (int at = 8; at + 8 <= data.Length;)
-            {
-                int length = Int(at), body = at + 8;
-                string kind = Encoding.ASCII.GetString(data, at + 4, 4);
-                if (kind == "IHDR")
-                {
-                    w = Int(body); h = Int(body + 4); type = data[body + 9];
-                    if (data[body + 8] != 8 || data[body + 12] != 0) return false;
-                }
-                else if (kind == "PLTE") palette = data.Skip(body).Take(length).ToArray();
-                else if (kind == "tRNS") alpha = data.Skip(body).Take(length).ToArray();
-                else if (kind == "IDAT") packed.Write(data, body, length);
-                else if (kind == "IEND") break;
-                at = body + length + 4;
-            }
-            int channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-            if (w <= 0 || h <= 0 || channels == 0 || type == 3 && palette == null) return false;
-
-            int stride = w * channels;
-            var raw = new byte[(stride + 1) * h];
-            packed.Position = 2; // past the zlib header
-            using (var inflate = new DeflateStream(packed, CompressionMode.Decompress))
-                for (int n = 0, read; n < raw.Length && (read = inflate.Read(raw, n, raw.Length - n)) > 0;) n += read;
-
+            ImageResult image;
+            try { image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            if (image == null) return false;
+            int w = image.Width, h = image.Height;
             var pixels = new Color32[w * h];
-            byte[] line = new byte[stride], previous = new byte[stride];
+            // The image's rows run top down, Unity's bottom up.
             for (int y = 0; y < h; y++)
-            {
-                int filter = raw[y * (stride + 1)];
-                Array.Copy(raw, y * (stride + 1) + 1, line, 0, stride);
-                for (int i = 0; i < stride; i++)
-                {
-                    int a = i >= channels ? line[i - channels] : 0, b = previous[i], c = i >= channels ? previous[i - channels] : 0;
-                    int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                    int paeth = pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-                    line[i] = (byte)(line[i] + filter switch { 1 => a, 2 => b, 3 => (a + b) / 2, 4 => paeth, _ => 0 });
-                }
-                // PNG rows run top down, Unity's bottom up.
-                for (int x = 0, o = (h - 1 - y) * w; x < w; x++)
-                {
-                    int i = x * channels;
-                    pixels[o + x] = type switch
-                    {
-                        0 => new Color32(line[i], line[i], line[i], 255),
-                        4 => new Color32(line[i], line[i], line[i], line[i + 1]),
-                        2 => new Color32(line[i], line[i + 1], line[i + 2], 255),
-                        6 => new Color32(line[i], line[i + 1], line[i + 2], line[i + 3]),
-                        _ => new Color32(palette[line[i] * 3], palette[line[i] * 3 + 1], palette[line[i] * 3 + 2], line[i] < alpha.Length ? alpha[line[i]] : (byte)255),
-                    };
-                }
-                (line, previous) = (previous, line);
-            }
+                for (int x = 0, i = y * w * 4, o = (h - 1 - y) * w; x < w; x++, i += 4)
+                    pixels[o + x] = new Color32(image.Data[i], image.Data[i + 1], image.Data[i + 2], image.Data[i + 3]);
             tex.Resize(w, h);
             tex.format = TextureFormat.RGBA32;
             tex.SetPixels32(pixels);
