@@ -159,7 +159,6 @@ namespace UnityEngine
             ImageResult image;
             try { image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
-            if (image == null) return false;
             int w = image.Width, h = image.Height;
             var pixels = new Color32[w * h];
             // The image's rows run top down, Unity's bottom up.
