@@ -423,9 +423,8 @@ namespace BrasaVo.ProgressivePortals
             if (surface.Underside(ring.At(Bias(60f, 66f, random), 0.3f, BeamZ + 0.02f), out Vector3 pool))
             {
                 Drip(drips, pool + Vector3.up * 0.06f, floorLength + 0.06f, width: 0.12f);
-                // This end sits an extra BeamDepth lower than the drip itself, so it usually comes
-                // first in the later ordering by height.
-                pools.Insert(0, pool + Vector3.down * (floorLength + BeamDepth));
+                // The drip's lower end, which usually comes first in the later ordering by height.
+                pools.Insert(0, pool + Vector3.down * floorLength);
             }
 
             MeshRenderer existing = parent.GetComponent<MeshRenderer>();

@@ -44,6 +44,11 @@ namespace BrasaVo.ProgressivePortals.Tests
             Assert.NotNull(Host.Ring(Portal("frozen")).Find("BrasaVo_ice"));
             var ring = Host.Ring(Portal("black"));
             Assert.Same(ring.GetComponent<MeshRenderer>(), ring.Find("BrasaVo_tar").GetComponent<GlowWith>().m_frame);
+            // Tar drops fall from the drip ends, just under them.
+            var drips = ring.Find("BrasaVo_tar_drips").GetComponent<MeshFilter>().sharedMesh.vertices;
+            var emitters = ring.Cast<Transform>().Where(t => t.name == "BrasaVo_falling_tar").ToList();
+            Assert.Equal(2, emitters.Count);
+            Assert.All(emitters, e => Assert.InRange(drips.Min(v => Vector3.Distance(v, e.localPosition)), 0f, 0.03f));
             Assert.NotNull(Host.Ring(Portal("yggdrasil")).Find("BrasaVo_sap"));
             Assert.Null(Host.Ring(Portal("bone")).Find("BrasaVo_ice"));
         }
