@@ -205,6 +205,10 @@ namespace BrasaVo.ProgressivePortals
                 }
             }
 
+            // The readable copies were only needed for reading.
+            if (face != null) Object.Destroy(face);
+            Object.Destroy(map);
+
             var texture = new Texture2D(width, height, TextureFormat.RGBA32, true);
             texture.name = (surface != null ? surface.name : "plain") + "_carved";
             texture.wrapMode = TextureWrapMode.Repeat;
