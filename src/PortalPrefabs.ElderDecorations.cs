@@ -46,8 +46,7 @@ public static partial class PortalPrefabs
             return;
         }
         var root = prefab.transform.Find("New") ?? prefab.transform;
-        // A one-element array indexed at once; the result is just the new transform.
-        var made = new Transform[] { new GameObject("BrasaVo_elder_head").transform }[0];
+        var made = new GameObject("BrasaVo_elder_head").transform;
         made.SetParent(root, false);
         var bounds = default(Bounds);
         var found = false;
