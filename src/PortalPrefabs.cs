@@ -129,41 +129,40 @@ namespace BrasaVo.ProgressivePortals
                 Reshape.Apply(prefab, tier, find);
                 if (tier.Yggdrasil)
                 {
-                    var crawl = prefab.AddComponent<ColorShift>();
-                    crawl.m_tier = tier.Prefab;
-                    crawl.m_from = tier.Glow;
+                    var shift = prefab.AddComponent<ColorShift>();
+                    shift.m_tier = tier.Prefab;
+                    shift.m_from = tier.Glow;
                     // Shifts towards a pale sky blue.
-                    crawl.m_to = new Color(0.45f, 0.80f, 1.0f);
+                    shift.m_to = new Color(0.45f, 0.80f, 1.0f);
                     prefab.AddComponent<Lightning>();
                 }
                 Effects.Apply(prefab, tier, find);
 
                 // The source must have New/small_portal with a MeshRenderer; the steps below all
                 // work on it.
-                var core_ = prefab.transform.Find("New/small_portal").GetComponent<MeshRenderer>();
+                var frame = prefab.transform.Find("New/small_portal").GetComponent<MeshRenderer>();
                 // Read from the source's material before the bark and world-tree steps replace it,
                 // so every carving below works from the original emission map.
-                var mask = core_.sharedMaterial.HasProperty("_EmissionMap") ? core_.sharedMaterial.GetTexture("_EmissionMap") : null;
+                var mask = frame.sharedMaterial.HasProperty("_EmissionMap") ? frame.sharedMaterial.GetTexture("_EmissionMap") : null;
                 if (tier.Level == 1) Bark(prefab, find, "SwampTree1", new Color(0.78f, 0.80f, 0.72f));
                 else if (tier.Level == 2)
                 {
                     BarkBlend(prefab, find, new[] { ("Pinetree_01_Stub", "bark3"), ("Birch1", "birch") }, new Color(0.92f, 0.95f, 1.0f));
-                    var mr = prefab.transform.Find("New/small_portal").GetComponent<MeshRenderer>();
                     var ice = find("caverock_ice_stalagtite")?.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial;
-                    FrostPaint.Apply(mr, mr.GetComponent<MeshFilter>().sharedMesh, ice, Reshape.FrostWeight);
+                    FrostPaint.Apply(frame, frame.GetComponent<MeshFilter>().sharedMesh, ice, Reshape.FrostWeight);
                 }
                 else if (tier.Yggdrasil) WorldTree(prefab, find);
                 else if (tier.Level == 4) Bark(prefab, find, "YggdrasilWood", new Color(0.85f, 0.80f, 0.95f));
                 else if (tier.Level == 5) BarkBlend(prefab, find, new[] { ("Pinetree_01_Stub", "bark3"), ("GreydwarfEye", "bark") }, new Color(0.8f, 0.68f, 0.56f));
                 // The first matching branch wins. Level 3 gets no carving here unless it is the
                 // world tree.
-                if (tier.Level == 1)      Repaint.Carve(core_, mask, 0.0f, new Color(0.9f, 0.84f, 0.66f), "_MainTex");
-                else if (tier.Level == 5) Repaint.Carve(core_, mask, 0.0f, new Color(0.55f, 0.25f, 0.75f), "_MainTex");
-                else if (tier.Yggdrasil)  Repaint.Carve(core_, mask, 0.0f, new Color(0.35f, 0.85f, 0.45f), "_MainTex");
-                else if (tier.Level != 3) Repaint.Carve(core_, mask, 0.75f);
+                if (tier.Level == 1)      Repaint.Carve(frame, mask, 0.0f, new Color(0.9f, 0.84f, 0.66f), "_MainTex");
+                else if (tier.Level == 5) Repaint.Carve(frame, mask, 0.0f, new Color(0.55f, 0.25f, 0.75f), "_MainTex");
+                else if (tier.Yggdrasil)  Repaint.Carve(frame, mask, 0.0f, new Color(0.35f, 0.85f, 0.45f), "_MainTex");
+                else if (tier.Level != 3) Repaint.Carve(frame, mask, 0.75f);
 
                 // The world-tree portal has its emissive mask blacked out as well.
-                if (tier.Yggdrasil) Repaint.Carve(core_, mask, 0.0f, Color.black, "_EmissiveMaskTex");
+                if (tier.Yggdrasil) Repaint.Carve(frame, mask, 0.0f, Color.black, "_EmissiveMaskTex");
 
                 Decorate(prefab, tier, biome, Layout(tier));
                 if (tier.Yggdrasil)
@@ -250,7 +249,7 @@ namespace BrasaVo.ProgressivePortals
                 // Only two-colour starts are tested. Orange (1, 0.5, 0) has saturation 1 and
                 // becomes GlowDeep to Glow, while grey (0.6, 0.6, 0.6) has saturation 0 and is
                 // repainted instead.
-                if (start.mode == ParticleSystemGradientMode.TwoColors && Warm(start.colorMax)) main.startColor = new ParticleSystem.MinMaxGradient(tier.GlowDeep, tier.Glow);
+                if (start.mode == ParticleSystemGradientMode.TwoColors && Saturated(start.colorMax)) main.startColor = new ParticleSystem.MinMaxGradient(tier.GlowDeep, tier.Glow);
                 else main.startColor = Repaint.Gradient(start, tier);
 
                 var over = effect.colorOverLifetime;
@@ -272,7 +271,7 @@ namespace BrasaVo.ProgressivePortals
         /// <summary>
         /// Any colour with saturation of at least 0.15 counts, whatever its hue.
         /// </summary>
-        static bool Warm(Color c) { Color.RGBToHSV(c, out _, out var s, out _); return s >= 0.15f; }
+        static bool Saturated(Color c) { Color.RGBToHSV(c, out _, out var s, out _); return s >= 0.15f; }
 
         static string Describe(ParticleSystem.MinMaxGradient g)
         {
@@ -289,10 +288,10 @@ namespace BrasaVo.ProgressivePortals
         {
             // Mirrored pairs about the top: 14° and 166°, and −22° and 202°, each add up to 180°.
             // The tilt flips sign with each mirrored partner.
-            yield return Spot.Out_(14f,   1.0f, -22f, true);
-            yield return Spot.Out_(166f,  1.0f,  22f, false);
-            yield return Spot.Out_(-22f,  0.9f, -12f, true);
-            yield return Spot.Out_(202f,  0.9f,  12f, false);
+            yield return Spot.Laid(14f,   1.0f, -22f, true);
+            yield return Spot.Laid(166f,  1.0f,  22f, false);
+            yield return Spot.Laid(-22f,  0.9f, -12f, true);
+            yield return Spot.Laid(202f,  0.9f,  12f, false);
         }
 
         // The Queen's wings, folded down the two sides.  A wing is spread along its length, not pointed, so each spot is run
@@ -550,34 +549,34 @@ namespace BrasaVo.ProgressivePortals
                 // The same ellipse normal as for the greydwarf heads, so the spots and the surface
                 // probe agree on "outward".
                 var radial = new Vector3(Mathf.Cos(rad) / RingX, Mathf.Sin(rad) / RingY, 0).normalized;
-                var tanget = new Vector3(-radial.y, radial.x, 0);
+                var ringTangent = new Vector3(-radial.y, radial.x, 0);
 
                 var worldPos = ring + radial * spot.Out + Vector3.forward * spot.Forward;
                 // Scale that makes the longest axis Size long: Size 1.08 on a mesh 0.6 long gives
                 // 1.8.
-                float size0 = spot.Size / along;
+                float scale = spot.Size / along;
                 // Mathf.Sign returns 1 for zero, so a spot with no forward offset points to +Z.
                 var axis = spot.Along ? Vector3.forward * Mathf.Sign(spot.Forward) : radial;
 
                 var sign = Vector3.one;
-                var gift = fit; // lines the model's own axes up; a fixed decoration keeps its authored orientation instead
+                var alignment = fit; // lines the model's own axes up; a fixed decoration keeps its authored orientation instead
                 Quaternion rot;
                 if (spot.Fixed)
                 {
                     // A hand-aligned decoration, identical on every tier: replaces the run/sink placement entirely.
-                    gift = Quaternion.identity;
+                    alignment = Quaternion.identity;
                     rot = Quaternion.Euler(spot.Euler);
                     // Scaled by the bounds diagonal instead. Size 0.62 on a diagonal of 0.5 gives
                     // 0.62 / 0.5 × 1.4 ≈ 1.74.
-                    size0 = spot.Size / mf.sharedMesh.bounds.size.magnitude * 1.4f;
+                    scale = spot.Size / mf.sharedMesh.bounds.size.magnitude * 1.4f;
                     // Set on the frame's surface, lifted by a fraction of the model's height.
                     if (surface != null && surface.Closest(worldPos + Vector3.up * 0.6f, out var p, out _))
-                        worldPos = p + Vector3.up * (mf.sharedMesh.bounds.extents.y * size0 * 0.2f) + Vector3.forward * spot.Forward;
+                        worldPos = p + Vector3.up * (mf.sharedMesh.bounds.extents.y * scale * 0.2f) + Vector3.forward * spot.Forward;
                 }
                 else if (spot.Radial)
                 {
                     // The model's axis runs along the radius, tilted off square towards the top of the portal.
-                    var lay = (Quaternion.AngleAxis(spot.Tilt, Vector3.forward) * radial);
+                    var lay = Quaternion.AngleAxis(spot.Tilt, Vector3.forward) * radial;
                     if (spot.Back > 0f)
                     {
                         // Laid back over the ring rather than held out level.
@@ -607,11 +606,11 @@ namespace BrasaVo.ProgressivePortals
                         probed = pn;
                         // A negative Sink, as the layouts use, sets it into the surface instead of
                         // off it.
-                        worldPos = post + pn * (mf.sharedMesh.bounds.size[thin] * size0 * spot.Sink);
+                        worldPos = post + pn * (mf.sharedMesh.bounds.size[thin] * scale * spot.Sink);
                     }
                     var tangent = Mathf.Abs(spot.Forward) < 0.15f ? radial : probed;
                     var turned = Quaternion.AngleAxis(spot.Twist, tangent);
-                    var square = Vector3.ProjectOnPlane(tanget, tangent);
+                    var square = Vector3.ProjectOnPlane(ringTangent, tangent);
                     rot = turned * Quaternion.LookRotation(square.normalized, tangent);
                 }
                 else
@@ -619,17 +618,17 @@ namespace BrasaVo.ProgressivePortals
                     // Standing round the ring, leaned by its lift and turned by its twist plus a little random wobble.
                     rot = Quaternion.AngleAxis(spot.Lift, Vector3.forward)
                         * Quaternion.AngleAxis(spot.Twist + ((float)rng.NextDouble() * 2f - 1f) * spot.Wobble, radial)
-                        * Quaternion.LookRotation(tanget, radial);
+                        * Quaternion.LookRotation(ringTangent, radial);
                     if (surface != null && surface.Closest(worldPos + radial * 0.5f, out var hit, out _))
-                        worldPos = hit + radial * (mf.sharedMesh.bounds.size[thin] * size0 * spot.Sink);
+                        worldPos = hit + radial * (mf.sharedMesh.bounds.size[thin] * scale * spot.Sink);
                 }
 
                 var obj = new GameObject(item.name);
                 obj.transform.SetParent(root, false);
                 obj.transform.localPosition = worldPos;
-                // gift turns the mesh onto its normalised axes first, and rot then places it.
-                obj.transform.localRotation = rot * gift;
-                obj.transform.localScale = sign * size0;
+                // alignment turns the mesh onto its normalised axes first, and rot then places it.
+                obj.transform.localRotation = rot * alignment;
+                obj.transform.localScale = sign * scale;
                 // Sit the shape's own bounding centre on the spot rather than its pivot, so what the spot names is the
                 // part that lands on the frame and not whichever corner the model happens to be authored around.
                 obj.transform.localPosition -= obj.transform.localRotation * Vector3.Scale(mf.sharedMesh.bounds.center, obj.transform.localScale);
@@ -647,20 +646,20 @@ namespace BrasaVo.ProgressivePortals
         // that RuneGlow drives.
         static void WorldTree(GameObject prefab, Func<string, GameObject> find)
         {
-            var kit = find("YggdrasilRoot");
-            var shader = kit?.GetComponentsInChildren<MeshRenderer>(true).Select(x => x.sharedMaterial)
+            var root = find("YggdrasilRoot");
+            var rootMaterial = root?.GetComponentsInChildren<MeshRenderer>(true).Select(x => x.sharedMaterial)
                             .FirstOrDefault(m => m != null && m.shader.name.Contains("Yggdrasil"));
             // Falls back to searching every loaded shader when Shader.Find returns nothing.
-            var particle = Shader.Find("Legacy Shaders/Particles/Additive") ?? Resources.FindObjectsOfTypeAll<Shader>()
+            var additive = Shader.Find("Legacy Shaders/Particles/Additive") ?? Resources.FindObjectsOfTypeAll<Shader>()
                             .FirstOrDefault(sh => sh.name == "Legacy Shaders/Particles/Additive");
             var core = prefab.transform.Find("New/small_portal")?.GetComponent<MeshRenderer>();
-            if (shader == null || core == null) { Plugin.Log.LogWarning($"No world-tree root in the game for {prefab.name}"); return; }
+            if (rootMaterial == null || core == null) { Plugin.Log.LogWarning($"No world-tree root in the game for {prefab.name}"); return; }
 
             var mask = core.sharedMaterial.HasProperty("_EmissionMap") ? core.sharedMaterial.GetTexture("_EmissionMap") : null;
             // The frame takes the world-tree material even when the marks below are skipped.
-            core.sharedMaterial = new Material(shader) { name = shader.name + "_portal" };
+            core.sharedMaterial = new Material(rootMaterial) { name = rootMaterial.name + "_portal" };
             // Without an emission map or the additive shader, the marks layer is not built.
-            if (mask == null || particle == null) return;
+            if (mask == null || additive == null) return;
 
             var marks = new GameObject("BrasaVo_marks");
             marks.transform.SetParent(core.transform, false);
@@ -675,7 +674,7 @@ namespace BrasaVo.ProgressivePortals
             marks.AddComponent<MeshFilter>().sharedMesh = mesh;
 
             var mr = marks.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = new Material(particle) { name = "BrasaVo_portal_marks", mainTexture = mask };
+            mr.sharedMaterial = new Material(additive) { name = "BrasaVo_portal_marks", mainTexture = mask };
             // Black adds nothing under additive blending, so the marks give no light as built.
             mr.sharedMaterial.SetColor("_TintColor", Color.black);
             mr.shadowCastingMode = ShadowCastingMode.Off;
@@ -687,8 +686,8 @@ namespace BrasaVo.ProgressivePortals
 
         static void Bark(GameObject prefab, Func<string, GameObject> find, string source, Color tint)
         {
-            var lit = find(source);
-            var mat = lit?.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial)
+            var tree = find(source);
+            var mat = tree?.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial)
                           .FirstOrDefault(m => m != null && m.mainTexture != null);
             var mr = prefab.transform.Find("New/small_portal")?.GetComponent<MeshRenderer>();
             if (mat == null || mr == null) { Plugin.Log.LogWarning($"No bark on {source} in the game for {prefab.name}"); return; }
@@ -732,7 +731,7 @@ namespace BrasaVo.ProgressivePortals
                 for (int x = 0; x < 1024; x++)
                 {
                     // Pixel centres: x = 0 samples at 0.5 / 1024.
-                    float a0 = (x + 0.5f) / 1024f, u = (y + 0.5f) / 1024f;
+                    float u = (x + 0.5f) / 1024f, v = (y + 0.5f) / 1024f;
                     var p = Color.black;
                     for (int i = 0; i < tex.Length; i++)
                     {
@@ -742,7 +741,7 @@ namespace BrasaVo.ProgressivePortals
                         // With the scale doubled, each source repeats twice across the baked
                         // texture on top of its own tiling. Each source adds 1/n of its colour, so
                         // with two barks each gives half.
-                        p += tex[i].GetPixelBilinear(a0 * scale.x * 2f + off.x, u * scale.y * 2f + off.y) / tex.Length;
+                        p += tex[i].GetPixelBilinear(u * scale.x * 2f + off.x, v * scale.y * 2f + off.y) / tex.Length;
                     }
                     p.a = 1f;
                     pixels[y * 1024 + x] = p;
@@ -772,7 +771,7 @@ namespace BrasaVo.ProgressivePortals
             if (!Build(source, scene.GetPrefab)) return;
 
             // A private field, reached through Harmony's Traverse.
-            var named = global::HarmonyLib.Traverse.Create(scene).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
+            var named = Traverse.Create(scene).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
             foreach (var prefab in Prefabs)
             {
                 // A repeated call does not add the same copy twice. The hash key is the tier's
@@ -851,7 +850,7 @@ namespace BrasaVo.ProgressivePortals
             public static Spot Set(float angle, float size, float forward, Vector3 euler) =>
                 new Spot(angle, 0.10f, forward, size, false, 0f, 0f, 20f, 0.02f) { Fixed = true, Euler = euler };
             // Laid along the radius, tilted and optionally mirrored.
-            public static Spot Out_(float angle, float size, float tilt, bool mirror) =>
+            public static Spot Laid(float angle, float size, float tilt, bool mirror) =>
                 new Spot(angle, 0.15f, 0f, size, false, 0f, 0f, 20f, 0.02f) { Radial = true, Tilt = tilt, Mirror = mirror };
         }
 
@@ -864,18 +863,18 @@ namespace BrasaVo.ProgressivePortals
                 var rng = new System.Random(5);
                 // A fixed seed, and the iterator makes a new Random on each enumeration, so the
                 // layout repeats exactly.
-                float[] lod = { 52, 70, 110, 128 };
-                for (int i = 0; i < lod.Length; i++)
+                float[] upper = { 52, 70, 110, 128 };
+                for (int i = 0; i < upper.Length; i++)
                 {
-                    var a = lod[i];
+                    var a = upper[i];
                     yield return new Spot(a + Between(rng, -6f, 6f), 0.1f, (rng.NextDouble() < 0.5 ? -1f : 1f) * 0.24f,
                         Between(rng, 0.1f, 0.17f), true, 0, 0, 20, -0.3f);
                 }
                 // Two more standing out from the ring lower down.
-                float[] cw = { 35, 150 };
-                for (int i = 0; i < cw.Length; i++)
+                float[] lower = { 35, 150 };
+                for (int i = 0; i < lower.Length; i++)
                 {
-                    var a = cw[i];
+                    var a = lower[i];
                     yield return new Spot(a + Between(rng, -5f, 5f), 0.2f, Between(rng, -0.08f, 0.08f),
                         Between(rng, 0.12f, 0.2f), false, 0, 0, 20, -0.35f);
                 }
