@@ -141,11 +141,11 @@ namespace BrasaVo.ProgressivePortals
                 Plugin.Log.LogDebug(tier.Prefab + ": repainted " + original.name + "." + property);
             }
 
-            var stamped = original.shader;
-            for (int index = 0; stamped != null && index < stamped.GetPropertyCount(); index++)
+            var shader = original.shader;
+            for (int index = 0; shader != null && index < shader.GetPropertyCount(); index++)
             {
-                if (stamped.GetPropertyType(index) != UnityEngine.Rendering.ShaderPropertyType.Color) continue;
-                var name = stamped.GetPropertyName(index);
+                if (shader.GetPropertyType(index) != UnityEngine.Rendering.ShaderPropertyType.Color) continue;
+                var name = shader.GetPropertyName(index);
                 var was = original.GetColor(name);
                 var now = Tint(was, tier);
                 // Colours that Tint leaves unchanged, such as near-grey ones, do not force a copy
@@ -169,15 +169,15 @@ namespace BrasaVo.ProgressivePortals
             Texture2D face = surface != null ? Readable(surface) : null;
             var map = Readable(marks);
             var all = map.GetPixels();
-            // This holds the brightest grey value, not the darkest. The 0.01 floor avoids a
-            // division by zero on an all-black map.
-            float darkest = 0.01f;
-            foreach (var p in all) darkest = Mathf.Max(darkest, p.grayscale);
+            // The brightest grey value. The 0.01 floor avoids a division by zero on an all-black
+            // map.
+            float brightest = 0.01f;
+            foreach (var p in all) brightest = Mathf.Max(brightest, p.grayscale);
             var mw = map.width;
             var mh = map.height;
             var mask = new float[mw * mh];
             // The mask is normalised so the brightest mark reaches 1.
-            for (int i = 0; i < mask.Length; i++) mask[i] = all[i].grayscale / darkest;
+            for (int i = 0; i < mask.Length; i++) mask[i] = all[i].grayscale / brightest;
 
             // The output is always 1024x1024, whatever the size of the surface or mark textures.
             int width = 1024, height = 1024;
@@ -225,7 +225,7 @@ namespace BrasaVo.ProgressivePortals
             if (surface == null) return;
             var carved = new Material(original);
             carved.name = original.name + "_carved";
-            carved.SetTexture(property, Carve(original.GetTexture(property),
+            carved.SetTexture(property, Carve(surface,
                 original.GetTextureScale(property), original.GetTextureOffset(property),
                 Color.white, marks, depth, groove));
             // Tiling and offset are reset because they are already baked into the carved texture.
