@@ -211,22 +211,22 @@ namespace BrasaVo.ProgressivePortals
                 // send each shoot forward or back out of the frame's plane.
                 foreach (float angle in new[] { -42f, -58f, 222f, 238f })
                     foreach (float lean in new[] { -0.8f, 0.8f })
-                        shoots.Add(new Shoot { Angle = angle + Bias(-4f, 4f, random), Length = Bias(0.7f, 1.05f, random), Width = Bias(0.15f, 0.21f, random),
-                            Tilt = Bias(-10f, 10f, random), Lean = lean + Bias(-0.2f, 0.2f, random), Bend = Bias(-15f, 15f, random), Droop = Bias(0.35f, 0.6f, random) });
+                        shoots.Add(new Shoot { Angle = angle + Between(-4f, 4f, random), Length = Between(0.7f, 1.05f, random), Width = Between(0.15f, 0.21f, random),
+                            Tilt = Between(-10f, 10f, random), Lean = lean + Between(-0.2f, 0.2f, random), Bend = Between(-15f, 15f, random), Droop = Between(0.35f, 0.6f, random) });
                 // These two mirrored shoots are fixed, not random, so the top of the Yggdrasil
                 // frame is the same every build.
                 shoots.Add(new Shoot { Angle = 72f, Length = 0.95f, Width = 0.13f, Tilt = 78f, Lean = -0.18f, Bend = -12f });
                 shoots.Add(new Shoot { Angle = 108f, Length = 0.95f, Width = 0.13f, Tilt = -78f, Lean = 0.18f, Bend = 12f });
                 foreach (float angle in new[] { 28f, 152f, 4f })
-                    shoots.Add(new Shoot { Angle = angle + Bias(-5f, 5f, random), Length = Bias(0.25f, BeamDepth, random), Width = Bias(0.12f, 0.16f, random),
-                        Tilt = Bias(-25f, 25f, random), Lean = Bias(-0.3f, 0.3f, random), Bend = Bias(-30f, 30f, random) });
+                    shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.25f, BeamDepth, random), Width = Between(0.12f, 0.16f, random),
+                        Tilt = Between(-25f, 25f, random), Lean = Between(-0.3f, 0.3f, random), Bend = Between(-30f, 30f, random) });
             }
             else switch (tier.Level)
             {
                 case 1:
                     foreach (float angle in new[] { 12f, 47f, 71f, 118f, 151f, 172f, 205f, 333f })
-                        shoots.Add(new Shoot { Angle = angle + Bias(-6f, 6f, random), Length = Bias(BeamDepth, 0.72f, random), Width = Bias(0.19f, 0.26f, random),
-                            Tilt = Bias(-35f, 35f, random), Lean = Bias(-0.3f, 0.3f, random), Bend = Bias(-50f, 50f, random) });
+                        shoots.Add(new Shoot { Angle = angle + Between(-6f, 6f, random), Length = Between(BeamDepth, 0.72f, random), Width = Between(0.19f, 0.26f, random),
+                            Tilt = Between(-35f, 35f, random), Lean = Between(-0.3f, 0.3f, random), Bend = Between(-50f, 50f, random) });
                     break;
                 case 2:
                     shoots.Add(new Shoot { Angle = 28f, Length = 0.34f, Width = 0.22f, Tilt = 15f, Bend = 10f });
@@ -234,17 +234,17 @@ namespace BrasaVo.ProgressivePortals
                     break;
                 case 3:
                     foreach (float angle in new[] { 22f, 58f, 141f, 174f })
-                        shoots.Add(new Shoot { Angle = angle + Bias(-5f, 5f, random), Length = Bias(0.35f, 0.55f, random), Width = Bias(0.2f, 0.26f, random),
-                            Tilt = Bias(-10f, 10f, random), Droop = Bias(BeamDepth, 0.8f, random) });
+                        shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.35f, 0.55f, random), Width = Between(0.2f, 0.26f, random),
+                            Tilt = Between(-10f, 10f, random), Droop = Between(BeamDepth, 0.8f, random) });
                     break;
                 case 5:
                     foreach (float angle in new[] { -40f, -56f, 220f, 236f })
                         foreach (float lean in new[] { -0.7f, 0.7f })
-                            shoots.Add(new Shoot { Angle = angle + Bias(-5f, 5f, random), Length = Bias(0.6f, 0.95f, random), Width = Bias(0.16f, 0.22f, random),
-                                Tilt = Bias(-12f, 12f, random), Lean = lean + Bias(-0.2f, 0.2f, random), Bend = Bias(-20f, 20f, random), Droop = Bias(BeamDepth, 0.65f, random) });
+                            shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.6f, 0.95f, random), Width = Between(0.16f, 0.22f, random),
+                                Tilt = Between(-12f, 12f, random), Lean = lean + Between(-0.2f, 0.2f, random), Bend = Between(-20f, 20f, random), Droop = Between(BeamDepth, 0.65f, random) });
                     foreach (float angle in new[] { 20f, 160f })
-                        shoots.Add(new Shoot { Angle = angle + Bias(-4f, 4f, random), Length = Bias(0.55f, 0.7f, random), Width = Bias(0.18f, 0.23f, random),
-                            Tilt = (angle < 90f ? -1f : 1f) * Bias(15f, 30f, random), Lean = Bias(-0.2f, 0.2f, random), Bend = Bias(-40f, 40f, random) });
+                        shoots.Add(new Shoot { Angle = angle + Between(-4f, 4f, random), Length = Between(0.55f, 0.7f, random), Width = Between(0.18f, 0.23f, random),
+                            Tilt = (angle < 90f ? -1f : 1f) * Between(15f, 30f, random), Lean = Between(-0.2f, 0.2f, random), Bend = Between(-40f, 40f, random) });
                     foreach (float angle in new[] { 62f, 118f })
                         shoots.Add(new Shoot { Angle = angle, Length = 0.85f, Width = 0.16f, Tilt = (angle < 90f ? 1f : -1f) * 22f, Lean = -0.1f,
                             Bend = (angle < 90f ? -1f : 1f) * 35f });
@@ -320,8 +320,8 @@ namespace BrasaVo.ProgressivePortals
             frost.AddCrust(wood, (p, n) => Mathf.Max(0f, FrostWeight(p, n) - 0.55f) * 1.6f, thickness: 0.045f);
 
             // Icicles under the arch, denser and longer towards the top.
-            for (float angle = 40f + Bias(0f, 6f, random); angle < 140f;
-                angle += Mathf.Lerp(Bias(3.5f, 12f, random), Bias(2.5f, 6f, random), Mathf.Sin(angle * Mathf.Deg2Rad) - 0.6f))
+            for (float angle = 40f + Between(0f, 6f, random); angle < 140f;
+                angle += Mathf.Lerp(Between(3.5f, 12f, random), Between(2.5f, 6f, random), Mathf.Sin(angle * Mathf.Deg2Rad) - 0.6f))
             {
                 // Random skips leave irregular gaps between icicles.
                 if (random.NextDouble() < 0.12) continue;
@@ -329,32 +329,32 @@ namespace BrasaVo.ProgressivePortals
                 // Length scales with pitch squared, so side icicles stay near the 0.12 minimum and
                 // top ones reach up to 0.77.
                 float length = 0.12f + Mathf.Pow((float)random.NextDouble(), 1.6f) * 0.65f * pitch * pitch;
-                Vector3 face = ring.At(angle, depth: Bias(0.15f, 0.5f, random), z: BeamZ + Bias(-0.14f, 0.18f, random));
+                Vector3 face = ring.At(angle, depth: Between(0.15f, 0.5f, random), z: BeamZ + Between(-0.14f, 0.18f, random));
                 // No icicle is placed where the upward ray finds no frame within reach.
                 if (!surface.Underside(face, out Vector3 floor)) continue;
                 // The icicle starts 5 cm inside the underside and is lengthened by the same
                 // amount, so its visible length stays as computed.
                 Spike(frost, floor + Vector3.up * 0.05f,
-                    Vector3.down + new Vector3(Bias(-0.1f, 0.1f, random), 0f, Bias(-0.1f, 0.1f, random)),
+                    Vector3.down + new Vector3(Between(-0.1f, 0.1f, random), 0f, Between(-0.1f, 0.1f, random)),
                     length + 0.05f, width: 0.035f + length * 0.14f);
             }
 
             // Spikes rising from the top of the arch.
             for (int i = random.Next(4, 7); i > 0; i--)
             {
-                float angle = Bias(55f, 125f, random);
+                float angle = Between(55f, 125f, random);
                 float scale = 0.12f + Mathf.Pow((float)random.NextDouble(), 1.4f) * 0.38f;
-                if (!surface.Topside(ring.At(angle, Bias(0.3f, 0.7f, random), BeamZ + Bias(-0.12f, 0.15f, random)), out Vector3 roof)) continue;
+                if (!surface.Topside(ring.At(angle, Between(0.3f, 0.7f, random), BeamZ + Between(-0.12f, 0.15f, random)), out Vector3 roof)) continue;
                 Spike(frost, roof + Vector3.down * 0.06f,
-                    Vector3.up + new Vector3(Bias(-0.3f, 0.3f, random), 0f, Bias(-0.25f, 0.25f, random)),
+                    Vector3.up + new Vector3(Between(-0.3f, 0.3f, random), 0f, Between(-0.25f, 0.25f, random)),
                     scale + 0.06f, width: scale * 0.2f + 0.04f);
             }
 
             // A short fringe at the sides of the arch.
-            foreach (float angle in new[] { Bias(18f, 30f, random), Bias(34f, 44f, random), Bias(136f, 146f, random), Bias(150f, 162f, random) })
+            foreach (float angle in new[] { Between(18f, 30f, random), Between(34f, 44f, random), Between(136f, 146f, random), Between(150f, 162f, random) })
             {
-                float length = Bias(0.08f, 0.25f, random);
-                if (surface.Underside(ring.At(angle, 0.85f, BeamZ + Bias(-0.1f, 0.1f, random)), out Vector3 underside))
+                float length = Between(0.08f, 0.25f, random);
+                if (surface.Underside(ring.At(angle, 0.85f, BeamZ + Between(-0.1f, 0.1f, random)), out Vector3 underside))
                     Spike(frost, underside + Vector3.up * 0.04f, Vector3.down,
                         length + 0.04f, width: 0.025f + length * 0.13f);
             }
@@ -363,14 +363,14 @@ namespace BrasaVo.ProgressivePortals
             foreach (float side in new[] { -1.55f, 1.6f })
             {
                 // The mounds sit at y 0, about 1.55–1.6 m either side of the frame's middle.
-                Mound(frost, new Vector3(side + Bias(-0.1f, 0.1f, random), 0f,
-                    BeamZ + Bias(-0.1f, 0.1f, random)), radius: Bias(0.45f, 0.6f, random), height: Bias(0.06f, 0.1f, random), random: random);
+                Mound(frost, new Vector3(side + Between(-0.1f, 0.1f, random), 0f,
+                    BeamZ + Between(-0.1f, 0.1f, random)), radius: Between(0.45f, 0.6f, random), height: Between(0.06f, 0.1f, random), random: random);
                 for (int drift = random.Next(7, 12); drift > 0; drift--)
                 {
                     float length = 0.12f + Mathf.Pow((float)random.NextDouble(), 1.3f) * 0.65f;
                     // Ground spikes start 4 cm below ground level, so their bases are hidden.
-                    Spike(frost, new Vector3(side + Bias(-0.55f, 0.55f, random), -0.04f, BeamZ + Bias(-0.45f, 0.45f, random)),
-                        Vector3.up + new Vector3(Bias(-0.25f, 0.25f, random), 0f, Bias(-0.25f, 0.25f, random)),
+                    Spike(frost, new Vector3(side + Between(-0.55f, 0.55f, random), -0.04f, BeamZ + Between(-0.45f, 0.45f, random)),
+                        Vector3.up + new Vector3(Between(-0.25f, 0.25f, random), 0f, Between(-0.25f, 0.25f, random)),
                         length, width: 0.05f + length * 0.22f);
                 }
             }
@@ -378,9 +378,9 @@ namespace BrasaVo.ProgressivePortals
             // Scattered chips on the ground in front of and behind the frame.
             for (int i = random.Next(3, 6); i > 0; i--)
             {
-                float length = Bias(0.08f, 0.3f, random);
-                Spike(frost, new Vector3(Bias(-0.9f, 0.9f, random), -0.04f, BeamZ + (random.NextDouble() < 0.5 ? -1f : 1f) * Bias(0.25f, 0.5f, random)),
-                    Vector3.up + new Vector3(Bias(-0.2f, 0.2f, random), 0f, Bias(-0.2f, 0.2f, random)),
+                float length = Between(0.08f, 0.3f, random);
+                Spike(frost, new Vector3(Between(-0.9f, 0.9f, random), -0.04f, BeamZ + (random.NextDouble() < 0.5 ? -1f : 1f) * Between(0.25f, 0.5f, random)),
+                    Vector3.up + new Vector3(Between(-0.2f, 0.2f, random), 0f, Between(-0.2f, 0.2f, random)),
                     length, width: 0.04f + length * 0.22f);
             }
 
@@ -407,20 +407,20 @@ namespace BrasaVo.ProgressivePortals
             List<Vector3> pools = new List<Vector3>();
 
             // Drips under the arch, longer towards the top.
-            for (float angle = 52f + Bias(0f, 6f, random); angle < 128f; angle += Bias(5f, 13f, random))
+            for (float angle = 52f + Between(0f, 6f, random); angle < 128f; angle += Between(5f, 13f, random))
             {
                 if (random.NextDouble() < 0.12) continue;
                 float pitch = Mathf.Sin(angle * Mathf.Deg2Rad);
                 float length = 0.1f + Mathf.Pow((float)random.NextDouble(), 1.6f) * 0.6f * pitch * pitch;
-                if (!surface.Underside(ring.At(angle, Bias(0.15f, 0.45f, random), BeamZ + Bias(-0.12f, 0.16f, random)), out Vector3 belly)) continue;
-                Drip(drips, belly + Vector3.up * 0.05f, length + 0.05f, Bias(0.05f, 0.08f, random));
+                if (!surface.Underside(ring.At(angle, Between(0.15f, 0.45f, random), BeamZ + Between(-0.12f, 0.16f, random)), out Vector3 belly)) continue;
+                Drip(drips, belly + Vector3.up * 0.05f, length + 0.05f, Between(0.05f, 0.08f, random));
                 // The drip's lower end is recorded as a place drops can fall from.
                 pools.Add(belly + Vector3.down * length);
             }
 
             // One longer drip, whose end leads the falling drops.
-            float floorLength = Bias(0.65f, 0.85f, random);
-            if (surface.Underside(ring.At(Bias(60f, 66f, random), 0.3f, BeamZ + 0.02f), out Vector3 pool))
+            float floorLength = Between(0.65f, 0.85f, random);
+            if (surface.Underside(ring.At(Between(60f, 66f, random), 0.3f, BeamZ + 0.02f), out Vector3 pool))
             {
                 Drip(drips, pool + Vector3.up * 0.06f, floorLength + 0.06f, width: 0.12f);
                 // The drip's lower end, which usually comes first in the later ordering by height.
@@ -458,7 +458,7 @@ namespace BrasaVo.ProgressivePortals
                 .Select(f => f.sharedMesh), m => m != null);
             if (drop != null)
                 foreach (Vector3 deepest in pools.OrderBy(t => t.y).Take(2))
-                    Drops(parent, drop, material, deepest + Vector3.down * 0.02f, Bias(BeamDepth, 0.8f, random));
+                    Drops(parent, drop, material, deepest + Vector3.down * 0.02f, Between(BeamDepth, 0.8f, random));
         }
 
         /// <summary>Sap: a few drops hanging under the arch.</summary>
@@ -467,10 +467,10 @@ namespace BrasaVo.ProgressivePortals
             MeshBuilder sap = new MeshBuilder();
 
             // Each drop is tried once. A missed underside simply yields fewer drops.
-            foreach (float angle in new[] { Bias(40f, 52f, random), Bias(64f, 74f, random), Bias(118f, 128f, random), Bias(140f, 150f, random), Bias(10f, 20f, random) })
+            foreach (float angle in new[] { Between(40f, 52f, random), Between(64f, 74f, random), Between(118f, 128f, random), Between(140f, 150f, random), Between(10f, 20f, random) })
             {
-                if (surface.Underside(ring.At(angle, Bias(0.15f, 0.5f, random), BeamZ + Bias(-0.12f, 0.14f, random)), out Vector3 lip))
-                    Drip(sap, lip + Vector3.up * 0.04f, length: Bias(0.08f, 0.24f, random), width: Bias(0.035f, 0.055f, random));
+                if (surface.Underside(ring.At(angle, Between(0.15f, 0.5f, random), BeamZ + Between(-0.12f, 0.14f, random)), out Vector3 lip))
+                    Drip(sap, lip + Vector3.up * 0.04f, length: Between(0.08f, 0.24f, random), width: Between(0.035f, 0.055f, random));
             }
             Attach(parent, "BrasaVo_sap", sap.ToMesh("BrasaVo_portal_sap"), material, UnityEngine.Rendering.ShadowCastingMode.On);
         }
@@ -615,7 +615,7 @@ namespace BrasaVo.ProgressivePortals
             Mathf.PerlinNoise(p.x * scale + 31.7f, p.y * scale + p.z * scale * 0.7f + 11.3f);
 
         /// <summary>A random value between two bounds.</summary>
-        static float Bias(float from, float to, System.Random random) => from + (float)random.NextDouble() * (to - from);
+        static float Between(float from, float to, System.Random random) => from + (float)random.NextDouble() * (to - from);
 
         /// <summary>
         /// The frame's inner contour at every angle: the innermost extent of the source mesh's
