@@ -142,7 +142,7 @@ namespace BrasaVo.ProgressivePortals
                         // Thickest (0.042) at the middle of the arc, thinning to 0.03 at both
                         // ends. For example, step 0 gives |0 - 0.5| * 2 = 1, so the radius there
                         // is the second bound.
-                        radii.Add(Mathf.Lerp(0.042f, BeamZ, Mathf.Abs(step / (float)Steps - 0.5f) * 2f));
+                        radii.Add(Mathf.Lerp(0.042f, 0.03f, Mathf.Abs(step / (float)Steps - 0.5f) * 2f));
                     }
                     vines.AddTube(centres, radii, 5,
                         from: new Vector2(0.1f, 0.1f), to: new Vector2(0.15f, 0.9f), flat: false);
@@ -218,14 +218,14 @@ namespace BrasaVo.ProgressivePortals
                 shoots.Add(new Shoot { Angle = 72f, Length = 0.95f, Width = 0.13f, Tilt = 78f, Lean = -0.18f, Bend = -12f });
                 shoots.Add(new Shoot { Angle = 108f, Length = 0.95f, Width = 0.13f, Tilt = -78f, Lean = 0.18f, Bend = 12f });
                 foreach (float angle in new[] { 28f, 152f, 4f })
-                    shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.25f, BeamDepth, random), Width = Between(0.12f, 0.16f, random),
+                    shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.25f, 0.4f, random), Width = Between(0.12f, 0.16f, random),
                         Tilt = Between(-25f, 25f, random), Lean = Between(-0.3f, 0.3f, random), Bend = Between(-30f, 30f, random) });
             }
             else switch (tier.Level)
             {
                 case 1:
                     foreach (float angle in new[] { 12f, 47f, 71f, 118f, 151f, 172f, 205f, 333f })
-                        shoots.Add(new Shoot { Angle = angle + Between(-6f, 6f, random), Length = Between(BeamDepth, 0.72f, random), Width = Between(0.19f, 0.26f, random),
+                        shoots.Add(new Shoot { Angle = angle + Between(-6f, 6f, random), Length = Between(0.4f, 0.72f, random), Width = Between(0.19f, 0.26f, random),
                             Tilt = Between(-35f, 35f, random), Lean = Between(-0.3f, 0.3f, random), Bend = Between(-50f, 50f, random) });
                     break;
                 case 2:
@@ -235,13 +235,13 @@ namespace BrasaVo.ProgressivePortals
                 case 3:
                     foreach (float angle in new[] { 22f, 58f, 141f, 174f })
                         shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.35f, 0.55f, random), Width = Between(0.2f, 0.26f, random),
-                            Tilt = Between(-10f, 10f, random), Droop = Between(BeamDepth, 0.8f, random) });
+                            Tilt = Between(-10f, 10f, random), Droop = Between(0.4f, 0.8f, random) });
                     break;
                 case 5:
                     foreach (float angle in new[] { -40f, -56f, 220f, 236f })
                         foreach (float lean in new[] { -0.7f, 0.7f })
                             shoots.Add(new Shoot { Angle = angle + Between(-5f, 5f, random), Length = Between(0.6f, 0.95f, random), Width = Between(0.16f, 0.22f, random),
-                                Tilt = Between(-12f, 12f, random), Lean = lean + Between(-0.2f, 0.2f, random), Bend = Between(-20f, 20f, random), Droop = Between(BeamDepth, 0.65f, random) });
+                                Tilt = Between(-12f, 12f, random), Lean = lean + Between(-0.2f, 0.2f, random), Bend = Between(-20f, 20f, random), Droop = Between(0.4f, 0.65f, random) });
                     foreach (float angle in new[] { 20f, 160f })
                         shoots.Add(new Shoot { Angle = angle + Between(-4f, 4f, random), Length = Between(0.55f, 0.7f, random), Width = Between(0.18f, 0.23f, random),
                             Tilt = (angle < 90f ? -1f : 1f) * Between(15f, 30f, random), Lean = Between(-0.2f, 0.2f, random), Bend = Between(-40f, 40f, random) });
@@ -283,7 +283,7 @@ namespace BrasaVo.ProgressivePortals
                     radii.Add(Mathf.Lerp(shoot.Width, 0.01f, Mathf.Pow(t, 1.3f)));
                 }
 
-                wood.AddTube(centres, radii, sides: 5, from: strip.Item1, to: strip.Item2, flat: true);
+                wood.AddTube(centres, radii, sides: 5, from: strip.from, to: strip.to, flat: true);
             }
         }
 
@@ -454,11 +454,11 @@ namespace BrasaVo.ProgressivePortals
             Attach(parent, "BrasaVo_tar_drips", drips.ToMesh("BrasaVo_portal_tar_drips"), material, UnityEngine.Rendering.ShadowCastingMode.On);
 
             // Drops fall from the two lowest drip ends, using the tar item's mesh.
-            Mesh drop = System.Linq.Enumerable.FirstOrDefault(tarItem.GetComponentsInChildren<MeshFilter>(true)
-                .Select(f => f.sharedMesh), m => m != null);
+            Mesh drop = tarItem.GetComponentsInChildren<MeshFilter>(true)
+                .Select(f => f.sharedMesh).FirstOrDefault(m => m != null);
             if (drop != null)
                 foreach (Vector3 deepest in pools.OrderBy(t => t.y).Take(2))
-                    Drops(parent, drop, material, deepest + Vector3.down * 0.02f, Between(BeamDepth, 0.8f, random));
+                    Drops(parent, drop, material, deepest + Vector3.down * 0.02f, Between(0.4f, 0.8f, random));
         }
 
         /// <summary>Sap: a few drops hanging under the arch.</summary>
@@ -595,7 +595,7 @@ namespace BrasaVo.ProgressivePortals
 
             ParticleSystem.ShapeModule shape = system.shape;
             // Disabling the shape module makes every drop spawn at the emitter itself.
-            shape.enabled = false;                 // every drop spawns at the emitter itself
+            shape.enabled = false;
 
             ParticleSystemRenderer renderer = emitter.GetComponent<ParticleSystemRenderer>();
             renderer.renderMode = ParticleSystemRenderMode.Mesh;
@@ -651,8 +651,9 @@ namespace BrasaVo.ProgressivePortals
                 // Bin i covers i*15° to (i+1)*15°, so subtracting half a bin interpolates between
                 // bin centres. For example, 90° gives f 5.5, blending bins 5 and 6 equally. -42°
                 // gives f -3.3, which wraps to bins 20 and 21 at 0.7.
-                float f = angle / 15f - 0.5f, temp = Mathf.FloorToInt(f);
-                return Mathf.Lerp(_inner[(((int)temp % Bins) + Bins) % Bins], _inner[(((int)temp + 1) % Bins + Bins) % Bins], f - temp);
+                float f = angle / 15f - 0.5f;
+                int bin = Mathf.FloorToInt(f);
+                return Mathf.Lerp(_inner[((bin % Bins) + Bins) % Bins], _inner[((bin + 1) % Bins + Bins) % Bins], f - bin);
             }
 
             public Vector3 At(float angle, float depth, float z)
@@ -905,7 +906,7 @@ namespace BrasaVo.ProgressivePortals
                     {
                         case 1:
                             // The rise fades with |x| and is zero beyond |x| 1.
-                            v.y += weight * 0.32f * Mathf.Clamp01(1f - Mathf.Abs(v.x) / 1f);
+                            v.y += weight * 0.32f * Mathf.Clamp01(1f - Mathf.Abs(v.x));
                             break;
                         case 2:
                             v.y -= weight * 0.1f;
@@ -1018,10 +1019,10 @@ namespace BrasaVo.ProgressivePortals
                     int a = remap[surface._t[i]], b = remap[surface._t[i + 1]], c = remap[surface._t[i + 2]];
                     // The unnormalised cross product is twice the triangle's area, so larger faces
                     // weigh more in the vertex normal.
-                    Vector3 N = Vector3.Cross(worn[b] - worn[a], worn[c] - worn[a]); // area-weighted: large facets lead
-                    normals[a] += N;
-                    normals[b] += N;
-                    normals[c] += N;
+                    Vector3 faceNormal = Vector3.Cross(worn[b] - worn[a], worn[c] - worn[a]);
+                    normals[a] += faceNormal;
+                    normals[b] += faceNormal;
+                    normals[c] += faceNormal;
                 }
 
                 float[] weights = new float[worn.Count];
