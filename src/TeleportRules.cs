@@ -35,7 +35,7 @@ namespace BrasaVo.ProgressivePortals
                 Allowed[key] = allowed = Tiers.Allowed(tier, hildir);
 
             // Items are matched by their drop prefab name; an item without one is never allowed.
-            string token = (bool)item.m_dropPrefab ? item.m_dropPrefab.name : null;
+            string token = item.m_dropPrefab ? item.m_dropPrefab.name : null;
             return token != null && allowed.Contains(token);
         }
 

@@ -74,13 +74,13 @@ namespace BrasaVo.ProgressivePortals
             return string.Format(format, name, boss);
         }
 
-        // ---- The index ------------------------------------------------------
+        // ---- Taking it back ------------------------------------------------
 
         /// A portal recipe that is known but not earned is taken back out.
         private static void TakeBackUnearned(Player player)
         {
             // Materials mode never takes a recipe back.
-            if (Now == UnlockTrigger.Materials) return; // nothing is taken away
+            if (Now == UnlockTrigger.Materials) return;
 
             HashSet<string> known = KnownRecipes(player);
             bool took = false;
