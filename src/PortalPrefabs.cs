@@ -504,14 +504,14 @@ namespace BrasaVo.ProgressivePortals
             if (item == null) return;
 
             // The item's largest real mesh.
-            var mesh = item.GetComponentsInChildren<MeshRenderer>(true)
+            var model = item.GetComponentsInChildren<MeshRenderer>(true)
                 .Where(r => r.GetComponent<MeshFilter>()?.sharedMesh != null)
                 .Where(r => r.GetComponent<MeshFilter>().sharedMesh.vertexCount > 24)      // a real mesh, not a shadow or marker
                 .OrderByDescending(r => r.GetComponent<MeshFilter>().sharedMesh.bounds.size.sqrMagnitude)
                 .FirstOrDefault();
-            if (mesh == null) { Plugin.Log.LogWarning($"{tier.Prefab}: {item.name} has no model to decorate with"); return; }
+            if (model == null) { Plugin.Log.LogWarning($"{tier.Prefab}: {item.name} has no model to decorate with"); return; }
 
-            var mf = mesh.GetComponent<MeshFilter>();
+            var mf = model.GetComponent<MeshFilter>();
             var size = mf.sharedMesh.bounds.size;
             // Index of the longest axis, ties going to x and then y. For example, size (0.2, 1.0,
             // 0.05) gives a = 1, thin = 2.
@@ -633,12 +633,12 @@ namespace BrasaVo.ProgressivePortals
                 // part that lands on the frame and not whichever corner the model happens to be authored around.
                 obj.transform.localPosition -= obj.transform.localRotation * Vector3.Scale(mf.sharedMesh.bounds.center, obj.transform.localScale);
 
-                var mf2 = obj.AddComponent<MeshFilter>();
-                mf2.sharedMesh = mf.sharedMesh;
-                var mr2 = obj.AddComponent<MeshRenderer>();
+                var copyFilter = obj.AddComponent<MeshFilter>();
+                copyFilter.sharedMesh = mf.sharedMesh;
+                var copyRenderer = obj.AddComponent<MeshRenderer>();
                 // The item's materials are shared, not copied.
-                mr2.sharedMaterials = mesh.sharedMaterials;
-                mr2.shadowCastingMode = ShadowCastingMode.On;
+                copyRenderer.sharedMaterials = model.sharedMaterials;
+                copyRenderer.shadowCastingMode = ShadowCastingMode.On;
             }
         }
 
