@@ -652,20 +652,20 @@ namespace BrasaVo.ProgressivePortals
             // Falls back to searching every loaded shader when Shader.Find returns nothing.
             var additive = Shader.Find("Legacy Shaders/Particles/Additive") ?? Resources.FindObjectsOfTypeAll<Shader>()
                             .FirstOrDefault(sh => sh.name == "Legacy Shaders/Particles/Additive");
-            var core = prefab.transform.Find("New/small_portal")?.GetComponent<MeshRenderer>();
-            if (rootMaterial == null || core == null) { Plugin.Log.LogWarning($"No world-tree root in the game for {prefab.name}"); return; }
+            var frame = prefab.transform.Find("New/small_portal")?.GetComponent<MeshRenderer>();
+            if (rootMaterial == null || frame == null) { Plugin.Log.LogWarning($"No world-tree root in the game for {prefab.name}"); return; }
 
-            var mask = core.sharedMaterial.HasProperty("_EmissionMap") ? core.sharedMaterial.GetTexture("_EmissionMap") : null;
+            var mask = frame.sharedMaterial.HasProperty("_EmissionMap") ? frame.sharedMaterial.GetTexture("_EmissionMap") : null;
             // The frame takes the world-tree material even when the marks below are skipped.
-            core.sharedMaterial = new Material(rootMaterial) { name = rootMaterial.name + "_portal" };
+            frame.sharedMaterial = new Material(rootMaterial) { name = rootMaterial.name + "_portal" };
             // Without an emission map or the additive shader, the marks layer is not built.
             if (mask == null || additive == null) return;
 
             var marks = new GameObject("BrasaVo_marks");
-            marks.transform.SetParent(core.transform, false);
+            marks.transform.SetParent(frame.transform, false);
             // A copy of the frame mesh, so the vertex colours set below do not change the mesh the
             // frame itself uses.
-            var mesh = UnityEngine.Object.Instantiate(core.GetComponent<MeshFilter>().sharedMesh);
+            var mesh = UnityEngine.Object.Instantiate(frame.GetComponent<MeshFilter>().sharedMesh);
             mesh.name = "BrasaVo_portal_marks";
             // Every vertex white, so the vertex colour leaves the texture and tint unchanged.
             var colours = new Color[mesh.vertexCount];
